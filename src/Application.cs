@@ -2,6 +2,8 @@ using System;
 using System.Web;
 using System.Web.Configuration;
 
+[assembly: PreApplicationStartMethod (typeof (ToolkitModule.Application), "Start")]
+
 namespace ToolkitModule
 {
     /// <summary>

@@ -1,0 +1,9 @@
+namespace ToolkitModule
+{
+    public enum CopyToOptions
+    {
+        None,
+        Flush,
+        FlushFinal
+    }
+}
