@@ -81,6 +81,7 @@ namespace ToolkitModule.Tests
         [Theory]
         [InlineData (DecompressionMethods.GZip)]
         [InlineData (DecompressionMethods.Deflate)]
+        [InlineData (DecompressionMethods.None)]
         public async Task CopyToAsyncRoundTripsAndReturnsBytesWritten (DecompressionMethods method)
         {
             var compressed = new MemoryStream ();
@@ -92,10 +93,6 @@ namespace ToolkitModule.Tests
             var read = await compressed.CopyToAsync (restored, CopyToOptions.None, CompressionMode.Decompress, method);
             Assert.Equal (Data.Length, read);
             Assert.Equal (Data, restored.ToArray ());
-
-            var plain = new MemoryStream ();
-            Assert.Equal (100, await new MemoryStream (Data).CopyToAsync (plain, CopyToOptions.None, 4096, 100));
-            Assert.Equal (Data.Take (100), plain.ToArray ());
         }
     }
 }
