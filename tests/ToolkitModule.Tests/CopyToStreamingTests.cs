@@ -35,13 +35,13 @@ namespace ToolkitModule.Tests
         }
 
         [Theory]
-        [InlineData (5000, 4096)]
-        [InlineData (100, 4096)]
-        public void CopyToStopsAtMaxCount (long maxCount, int bufferSize)
+        [InlineData (5000)]
+        [InlineData (100)]
+        public void CopyToStopsAtMaxCount (long maxCount)
         {
             var destination = new MemoryStream ();
 
-            new MemoryStream (Data).CopyTo (destination, CopyToOptions.None, bufferSize, maxCount);
+            new MemoryStream (Data).CopyTo (destination, CopyToOptions.None, 4096, maxCount);
 
             Assert.Equal (Data.Take ((int)maxCount), destination.ToArray ());
         }
