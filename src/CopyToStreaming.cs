@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System;
-using System.Runtime.CompilerServices;
 
 namespace ToolkitModule
 {
