@@ -41,10 +41,10 @@ namespace ToolkitModule
                         }
                         break;
                     case DecompressionMethods.Deflate:
-                        using (var deflaterStream = new DeflateStream (destination, CompressionMode.Compress, true))
+                        using (var deflateStream = new DeflateStream (destination, CompressionMode.Compress, true))
                         {
-                            CopyTo (source, deflaterStream, options, bufferSize, maxCount, onProgress);
-                            deflaterStream.Close ();
+                            CopyTo (source, deflateStream, options, bufferSize, maxCount, onProgress);
+                            deflateStream.Close ();
                         }
                         break;
                     default:
@@ -64,10 +64,10 @@ namespace ToolkitModule
                         }
                         break;
                     case DecompressionMethods.Deflate:
-                        using (var deflaterStream = new DeflateStream (source, CompressionMode.Decompress, true))
+                        using (var deflateStream = new DeflateStream (source, CompressionMode.Decompress, true))
                         {
-                            CopyTo (deflaterStream, destination, options, bufferSize, maxCount, onProgress);
-                            deflaterStream.Close ();
+                            CopyTo (deflateStream, destination, options, bufferSize, maxCount, onProgress);
+                            deflateStream.Close ();
                         }
                         break;
                     default:
@@ -151,11 +151,11 @@ namespace ToolkitModule
                         }
                         break;
                     case DecompressionMethods.Deflate:
-                        using (var deflaterStream = new DeflateStream (destination, CompressionMode.Compress, true))
+                        using (var deflateStream = new DeflateStream (destination, CompressionMode.Compress, true))
                         {
                             totalBytesWritten = await CopyToAsync 
-                                (source, deflaterStream, options, bufferSize, maxCount, onProgress);
-                            deflaterStream.Close ();
+                                (source, deflateStream, options, bufferSize, maxCount, onProgress);
+                            deflateStream.Close ();
                         }
                         break;
                     default:
@@ -177,11 +177,11 @@ namespace ToolkitModule
                         }
                         break;
                     case DecompressionMethods.Deflate:
-                        using (var deflaterStream = new DeflateStream (source, CompressionMode.Decompress, true))
+                        using (var deflateStream = new DeflateStream (source, CompressionMode.Decompress, true))
                         {
                             totalBytesWritten = await CopyToAsync 
-                                (deflaterStream, destination, options, bufferSize, maxCount, onProgress);
-                            deflaterStream.Close ();
+                                (deflateStream, destination, options, bufferSize, maxCount, onProgress);
+                            deflateStream.Close ();
                         }
                         break;
                     default:
