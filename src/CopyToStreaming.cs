@@ -87,16 +87,16 @@ namespace ToolkitModule
 
             while (true)
             {
-                var bufferSize_ = buffer.Length;
+                var bytesToRead = buffer.Length;
                 
-                if (maxCount > 0 && totalBytesWritten > (maxCount - bufferSize_))
+                if (maxCount > 0 && totalBytesWritten > (maxCount - bytesToRead))
                 {
-                    bufferSize_ = (int)(maxCount - totalBytesWritten);
-                    if (bufferSize_ <= 0)
+                    bytesToRead = (int)(maxCount - totalBytesWritten);
+                    if (bytesToRead <= 0)
                         break;
                 }
                 
-                var read = source.Read (buffer, 0, bufferSize_);
+                var read = source.Read (buffer, 0, bytesToRead);
 
                 if (read <= 0)
                     break;
@@ -205,16 +205,16 @@ namespace ToolkitModule
 
             while (true)
             {
-                var bufferSize_ = buffer.Length;
+                var bytesToRead = buffer.Length;
                 
-                if (maxCount > 0 && totalBytesWritten > (maxCount - bufferSize_))
+                if (maxCount > 0 && totalBytesWritten > (maxCount - bytesToRead))
                 {
-                    bufferSize_ = (int)(maxCount - totalBytesWritten);
-                    if (bufferSize_ <= 0)
+                    bytesToRead = (int)(maxCount - totalBytesWritten);
+                    if (bytesToRead <= 0)
                         break;
                 }
 
-                var read = source.Read (buffer, 0, bufferSize_);
+                var read = source.Read (buffer, 0, bytesToRead);
 
                 if (read <= 0)
                     break;
